@@ -98,7 +98,7 @@ namespace ESBackupExporter
             {
                 if (message.Text.Buffer[i] == '\r' || message.Text.Buffer[i] == '\n')
                 {
-                    message.Text.Buffer[i] = ' ';
+                    message.Text.Buffer[i] = (byte)' ';
                 }
             }
         }

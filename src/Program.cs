@@ -106,8 +106,8 @@ namespace ESBackupExporter
             Console.WriteLine("Failed indexes: {0}\nIndexes with warnings: {1}\nNot modified (skipped): {2}", failedIndexes, indexesWithWarnings, notModifiedIndexes);
             if (failedIndexes >0 || indexesWithWarnings > 0)
             {
-                // The number of indexes to retry is the failed count plus the warning count, so an
-                // index in both groups is counted twice.
+                // The number of indexes to retry is the failed count plus the warning count; an
+                // index is in one group at most.
                 Console.WriteLine("Run the tool in incremental mode to try to re-index {0} indexes", failedIndexes + indexesWithWarnings);
             }
         }
@@ -130,11 +130,11 @@ namespace ESBackupExporter
 
             backupBytes += stats.ESBackupBytes;
 
-            // One index can be counted more than once, as failed, with warnings and as not
-            // modified.
+            // An index with an error counts as failed only, even with failed segments, as Info
+            // shows it.
             if (stats.Error != null)
                 failedIndexes++;
-            if (stats.FailedSegments > 0)
+            else if (stats.FailedSegments > 0)
                 indexesWithWarnings++;
             if (stats.IndexNotModified)
                 ++notModifiedIndexes;
