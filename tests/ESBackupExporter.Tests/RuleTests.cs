@@ -1,8 +1,8 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Text;
-using ESBackupExporter;
 using Melmeno.Core;
 using Melmeno.Core.Parser.Elasticsearch;
 using Melmeno.LogpadServer.Database;
@@ -47,7 +47,7 @@ namespace ESBackupExporter.Tests
         [Fact]
         public void MergerSkipsEmptyReaderAndMergesByTimestamp()
         {
-            var merged = new System.Collections.Generic.List<long>();
+            var merged = new List<long>();
             using (var merger = new ESLogsMerger(new ILogReader[] { new LinesReader(1, 4), new LinesReader(), new LinesReader(2, 3, 5) }, true))
             {
                 var message = new LogMessage();
