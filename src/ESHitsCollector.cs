@@ -82,8 +82,9 @@ namespace ESBackupExporter
                     CompressionLevel.Optimal : CompressionLevel.Fastest, true), 64 * 1024)) // leaveOpen: true
                 {
                     // Deduplication drops only adjacent equal texts, so it relies on Sort having
-                    // grouped duplicates together.
-                    MessageRef prev = new MessageRef();
+                    // grouped duplicates together. A length of -1 matches no message, not even an
+                    // empty first one.
+                    MessageRef prev = new MessageRef { Length = -1 };
                     foreach (var msg in m_Events)
                     {
                         if (deduplicate)

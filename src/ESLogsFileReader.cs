@@ -19,22 +19,30 @@ namespace ESBackupExporter
         private TextLogParser m_LogParser;
 
         /// <summary>
-        /// The extension is checked only after BlobStream has been opened; on a non-.gz name the
-        /// stream is not closed here.
+        /// The extension is checked only after BlobStream has been opened; on a non-.gz name or a
+        /// bad gzip header the stream is closed here before the exception leaves.
         /// </summary>
         public ESLogsFileReader(IDatabaseStorage storage, DBFile file, int chunkSize)
         {
             m_FileStream = new BlobStream(storage, file.Name, file.Length, 0, file.Length, chunkSize);
 
-            if (!file.Name.EndsWith(".gz"))
+            try
             {
-                throw new Exception(".gz file expected");
+                if (!file.Name.EndsWith(".gz"))
+                {
+                    throw new Exception(".gz file expected");
+                }
+
+                var zipEntry = GzipParser.Parse(m_FileStream);
+                m_Stream = zipEntry.Open(m_FileStream);
+
+                m_LogParser = new TextLogParser(m_Stream);
             }
-
-            var zipEntry = GzipParser.Parse(m_FileStream);
-            m_Stream = zipEntry.Open(m_FileStream);
-
-            m_LogParser = new TextLogParser(m_Stream);
+            catch
+            {
+                m_FileStream.Close();
+                throw;
+            }
         }
 
         /// <summary>

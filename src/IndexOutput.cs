@@ -59,6 +59,7 @@ namespace ESBackupExporter
             TotalDocuments = 0;
             CompressedBytes = 0;
             UncompressedBytes = 0;
+            HasNoTimestampMessages = false;
 
             m_Part = 0;
         }
