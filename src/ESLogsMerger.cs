@@ -35,9 +35,9 @@ namespace ESBackupExporter
                 if (prefetchedReaders.Length == 0)
                     return false;
 
-                // The heap is built with a capacity one less than the number of readers. Put
-                // appears to return the current head, and the last returned value becomes the
-                // first message.
+                // The heap is built with a capacity one less than the number of readers. Once it
+                // is full, Put returns the greatest stream, which in the reversed order is the
+                // earliest message, so the last returned value becomes the first message.
                 m_Heap = new Heap<ESLogStreamForMerge>(prefetchedReaders.Length - 1);
                 foreach (var reader in prefetchedReaders)
                 {
@@ -99,7 +99,7 @@ namespace ESBackupExporter
                 m_Message.ID.Timestamp = TimestampUtil.MaxTimestamp;
         }
 
-        #region IComparable<LogStreamForMerge> Members
+        #region IComparable<ESLogStreamForMerge> Members
 
         /// <summary>
         /// Ordering is reversed: a smaller timestamp compares as greater. With deduplication, the
@@ -122,8 +122,7 @@ namespace ESBackupExporter
                 if (!m_Deduplicate || thisTime == 0) // Sentinel 0
                     return 0;
 
-                int result = -BufferOperations.Compare(m_Message.Text.Buffer, m_Message.Text.Start, m_Message.Text.End, other.m_Message.Text.Buffer, other.m_Message.Text.Start, other.m_Message.Text.End);
-                return result;
+                return -BufferOperations.Compare(m_Message.Text.Buffer, m_Message.Text.Start, m_Message.Text.End, other.m_Message.Text.Buffer, other.m_Message.Text.Start, other.m_Message.Text.End);
             }
         }
         #endregion
