@@ -61,7 +61,7 @@ namespace ESBackupExporter
             if (!m_Reader.Next(message))
             {
                 return false;
-            };
+            }
 
             while(message.Text.Length > 0 && (message.Text.Buffer[message.Text.End - 1] == '\n' ||
                    message.Text.Buffer[message.Text.End - 1] == '\r'))

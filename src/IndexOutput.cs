@@ -246,7 +246,7 @@ namespace ESBackupExporter
                     // Temporary parts use four-digit numbers and ".temp" so that SortedLogsWriter
                     // can tell them from final output. Unsorted parts use three digits and are
                     // final.
-                    return m_IndexFolder + "/" + m_Index + "-part" + (part).ToString("0000") + ".temp.txt.gz";
+                    return m_IndexFolder + "/" + m_Index + "-part" + part.ToString("0000") + ".temp.txt.gz";
                 }
                 else
                 { 
@@ -256,7 +256,7 @@ namespace ESBackupExporter
             
             if (!singlePart)
             {
-                return m_IndexFolder + "/" + m_Index + "-part" + (part).ToString("000") + ".txt.gz";
+                return m_IndexFolder + "/" + m_Index + "-part" + part.ToString("000") + ".txt.gz";
             }
             else
             {

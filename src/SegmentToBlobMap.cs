@@ -128,7 +128,7 @@ namespace ESBackupExporter
             public override bool Equals(object obj)
             {
                 // The cast throws for another type, and a null argument throws on member access.
-                var other = ((Segment)obj);
+                var other = (Segment)obj;
                 return this.Name == other.Name && this.LastSnapshot == other.LastSnapshot;
             }
 

@@ -127,7 +127,7 @@ namespace ESBackupExporter
             m_BufferPosition += message.Text.Length;
             // A line that already ends in CR or LF is copied as is; any other line gets CRLF. The
             // two added bytes are counted in UncompressedBytes but not in the text length.
-            if (message.Text.Length == 0 || (message.Text.Buffer[message.Text.End - 1] != (byte)'\n' &&
+            if (message.Text.Length == 0 || (message.Text.Buffer[message.Text.End - 1] != '\n' &&
                 message.Text.Buffer[message.Text.End - 1] != '\r'))
             {
                 m_Buffer[m_BufferPosition++] = (byte)'\r';
