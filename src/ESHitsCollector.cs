@@ -70,7 +70,7 @@ namespace ESBackupExporter
             m_Events.Sort(new MessageRefComparer(m_Buffer, m_Deduplicate));
         }
 
-        public FlushData FlushToFileText(bool optimalCompresion, bool deduplicate)
+        public FlushData FlushToFileText(bool optimalCompression, bool deduplicate)
         {
             try
             {
@@ -78,7 +78,7 @@ namespace ESBackupExporter
                 var result = new FlushData();
                 
                 var compressedData = new MemoryStream();
-                using (var stream = new BufferedStream(new GZipStream(compressedData, optimalCompresion ? 
+                using (var stream = new BufferedStream(new GZipStream(compressedData, optimalCompression ? 
                     CompressionLevel.Optimal : CompressionLevel.Fastest, true), 64 * 1024)) // leaveOpen: true
                 {
                     // Deduplication drops only adjacent equal texts, so it relies on Sort having

@@ -41,26 +41,26 @@ namespace ESBackupExporter
                 return String.Format("ERROR {0}: {1}", IndexName, Error);
             }
 
-            string failedSegmentsInfo = "";
+            string note = "";
             if (FailedSegments != 0)
             {
-                failedSegmentsInfo = "Warning: " + FailedSegments + " failed segments";
+                note = "Warning: " + FailedSegments + " failed segments";
             }
             else if (IndexNotModified)
             {
-                failedSegmentsInfo = "Index was not modified since the last run";
+                note = "Index was not modified since the last run";
             }
             else if (TestMode)
             {
-                failedSegmentsInfo = "Index was changed";
+                note = "Index was changed";
             }
             else if (TotalDocuments == 0)
             {
-                failedSegmentsInfo = "Note: no json documents found in the index";
+                note = "Note: no json documents found in the index";
             }
             else if (HasDocumentsWithoutTimestamps)
             {
-                failedSegmentsInfo = "Note: timestamps were not detected";
+                note = "Note: timestamps were not detected";
             }
 
             // Sizes are truncated to whole megabytes, so anything under 1 MB prints as 0.
@@ -70,7 +70,7 @@ namespace ESBackupExporter
                 ESBackupBytes / 1024 / 1024,
                 CompressedBytes / 1024 / 1024,
                 UncompressedBytes / 1024 / 1024,
-                failedSegmentsInfo);
+                note);
         }
     }
 }

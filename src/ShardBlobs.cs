@@ -76,9 +76,9 @@ namespace ESBackupExporter
             public int Compare(DBFile x, DBFile y)
             {
                 // Throws FormatException if the extension is not ".part" followed by an integer.
-                int xVersion = int.Parse(Path.GetExtension(x.Name).Substring(".part".Length));
-                int yVersion = int.Parse(Path.GetExtension(y.Name).Substring(".part".Length));
-                return Comparer<int>.Default.Compare(xVersion, yVersion);
+                int xPart = int.Parse(Path.GetExtension(x.Name).Substring(".part".Length));
+                int yPart = int.Parse(Path.GetExtension(y.Name).Substring(".part".Length));
+                return Comparer<int>.Default.Compare(xPart, yPart);
             }
         }
 
